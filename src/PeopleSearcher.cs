@@ -114,6 +114,11 @@ namespace PriraTor.Connectors.SharePoint2016.Library
 					parameters.PrincipalType |= PrincipalType.SharePointGroup;
 				}
 
+				if (_parentGroup != null)
+				{
+					parameters.SharePointGroupID = _parentGroup.Id;
+				}
+
 				_logger.LogDebugMessage(LogLevel.Trace, "Executing people search: Query='{0}'", query_string);
 				// The result is empty until ExecuteQuery runs, so it must not be read before the
 				// next line.
