@@ -14,7 +14,7 @@ namespace PriraTor.Connectors.SharePoint2016.Library
     {
         /// <summary>
         /// Shared across all instances, so contexts for the same site and credentials reuse one
-        /// helper and its cached cookies.
+        /// helper and its cached cookies. Contexts on other threads read and add under a lock on it.
         /// </summary>
         private static Dictionary<string, MsOnlineClaimsHelper> Cache { get; }
 
@@ -45,15 +45,18 @@ namespace PriraTor.Connectors.SharePoint2016.Library
             if (ClaimsHelper == null)
             {
                 string cache_key = GenerateCacheKey(Url, UserName, Password);
-                if (Cache.ContainsKey(cache_key))
+                lock (Cache)
                 {
-                    ClaimsHelper = Cache[cache_key];
-                }
-                else
-                {
-                    Logger.LogDebugMessage(LogLevel.Trace, $"Initialising MsOnlineClaimsHelper. Username={UserName}'");
-                    ClaimsHelper = new MsOnlineClaimsHelper(new Uri(Url), UserName, Password, true);
-                    Cache.Add(cache_key, ClaimsHelper);
+                    if (Cache.ContainsKey(cache_key))
+                    {
+                        ClaimsHelper = Cache[cache_key];
+                    }
+                    else
+                    {
+                        Logger.LogDebugMessage(LogLevel.Trace, $"Initialising MsOnlineClaimsHelper. Username={UserName}'");
+                        ClaimsHelper = new MsOnlineClaimsHelper(new Uri(Url), UserName, Password, true);
+                        Cache.Add(cache_key, ClaimsHelper);
+                    }
                 }
             }
 

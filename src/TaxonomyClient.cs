@@ -102,9 +102,9 @@ namespace PriraTor.Connectors.SharePoint2016.Library
             Context.Load(first);
             Context.ExecuteQuery();
 
-            if (first == null)
+            if (first.ServerObjectIsNull == true)
             {
-                throw new Exception("Unable to load term: {term_label_and_id}");
+                throw new Exception($"Unable to load term: {term_label_and_id}");
             }
 
             Logger.LogDebugMessage(LogLevel.Trace, "Found term: " + first.PathOfTerm);

@@ -160,9 +160,15 @@ namespace Microsoft.SharePoint.Client
 
         private JToken Data { get; set; }
 
+        /// <summary>
+        /// True once loaded when the site answered null: it holds no such object.
+        /// </summary>
+        public bool? ServerObjectIsNull { get; private set; }
+
         internal virtual void Fill(JToken data)
         {
             Data = data;
+            ServerObjectIsNull = data.Type == JTokenType.Null;
         }
 
         internal T Get<T>(string name)

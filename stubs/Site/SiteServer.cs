@@ -216,10 +216,11 @@ namespace SharePointSite
                             node = Find(new[] { node["TermSet"] }, "Id", args[0]);
                             break;
                         case "getTerm":
-                            node = Find(_terms, "Id", args[0]);
+                            // A term set gives a null term for an id it does not hold.
+                            node = (JToken)_terms.FirstOrDefault(term => Same(term["Id"], args[0])) ?? JValue.CreateNull();
                             break;
                         case "terms":
-                            node = node["Terms"] ?? new JArray();
+                            node = node.Type == JTokenType.Null ? throw new ArgumentException("The term was not found.") : node["Terms"] ?? new JArray();
                             break;
                         case "getTerms":
                             node = new JArray(_terms.Where(term => term["Labels"].Any(label => Same(label["Value"], args[0]))).Take(int.Parse(args[1])));
