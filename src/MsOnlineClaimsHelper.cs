@@ -285,7 +285,7 @@ namespace PriraTor.Connectors.SharePoint2016.Library
     /// <summary>
     /// WCF client for the Feb 2005 WS-Trust contract. Only Issue is exposed.
     /// </summary>
-    internal class WSTrustFeb2005ContractClient : ClientBase<System.ServiceModel.Security.IWSTrustFeb2005Contract>, System.ServiceModel.Security.IWSTrustFeb2005Contract
+    internal class WSTrustFeb2005ContractClient : ClientBase<System.ServiceModel.Security.IWSTrustFeb2005AsyncContract>
     {
         public WSTrustFeb2005ContractClient(System.ServiceModel.Channels.Binding binding, EndpointAddress remoteAddress)
             : base(binding, remoteAddress)
@@ -293,12 +293,12 @@ namespace PriraTor.Connectors.SharePoint2016.Library
 
         public IAsyncResult BeginIssue(System.ServiceModel.Channels.Message request, AsyncCallback callback, object state)
         {
-            return base.Channel.BeginIssue(request, callback, state);
+            return base.Channel.BeginTrustFeb2005Issue(request, callback, state);
         }
 
         public System.ServiceModel.Channels.Message EndIssue(IAsyncResult asyncResult)
         {
-            return base.Channel.EndIssue(asyncResult);
+            return base.Channel.EndTrustFeb2005Issue(asyncResult);
         }
     }
 }
