@@ -220,8 +220,6 @@ namespace PriraTor.Connectors.SharePoint2016.Library
         /// </summary>
         private string GetResponse(string sts_url, string realm)
         {
-            WSTrustFeb2005ContractClient client = null;
-
             RequestSecurityToken rst = new RequestSecurityToken
             {
                 RequestType = "http://schemas.xmlsoap.org/ws/2005/02/trust/Issue",
@@ -240,7 +238,7 @@ namespace PriraTor.Connectors.SharePoint2016.Library
             binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
 
             var endpointAddress = new EndpointAddress(sts_url);
-            using (client = new WSTrustFeb2005ContractClient(binding, endpointAddress))
+            using (var client = new WSTrustFeb2005ContractClient(binding, endpointAddress))
             {
                 client.ClientCredentials.UserName.UserName = UserName;
                 client.ClientCredentials.UserName.Password = Password;
