@@ -90,18 +90,18 @@ namespace PriraTor.Connectors.SharePoint2016.Library
 		{
 			try
 			{
-				var parameters = new ClientPeoplePickerQueryParameters();
+				var parameters = new ClientPeoplePickerQueryParameters
 				{
-					parameters.Web = _clientContext.Web;
-					parameters.AllowEmailAddresses = false;
-					parameters.AllowMultipleEntities = false;
-					parameters.MaximumEntitySuggestions = max_results;
-					parameters.QueryString = query_string;
-					parameters.PrincipalSource = PrincipalSource.All;
+					Web = _clientContext.Web,
+					AllowEmailAddresses = false,
+					AllowMultipleEntities = false,
+					MaximumEntitySuggestions = max_results,
+					QueryString = query_string,
+					PrincipalSource = PrincipalSource.All,
 					// This starts from None so that only the kinds switched on below are searched.
 					// If neither flag is set, the type stays None.
-					parameters.PrincipalType = PrincipalType.None;
-					parameters.Required = true;
+					PrincipalType = PrincipalType.None,
+					Required = true
 				};
 
 				if (_includeUsers)
